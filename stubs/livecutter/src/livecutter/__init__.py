@@ -1,0 +1,1 @@
+"""Stand-in for the LiveCutter app (a Python GUI that is not rebuilt here)."""
