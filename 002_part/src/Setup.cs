@@ -429,7 +429,9 @@ class SetupForm : Form {
     ps.ErrorDataReceived += (o, ev) => {
       if (ev.Data != null) BeginInvoke(new Action<string>(OnLine), ev.Data);
     };
-    ps.Exited += (o, ev) => BeginInvoke(new Action(OnExit));
+    // After KillTree ps is null, so the killed process's exit is not posted to a form that may
+    // already be closed.
+    ps.Exited += (o, ev) => { if (o == ps) BeginInvoke(new Action(OnExit)); };
     ps.Start();
     ps.BeginOutputReadLine();
     ps.BeginErrorReadLine();
