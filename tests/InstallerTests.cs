@@ -23,6 +23,9 @@ public class InstallerTests {
   [Fact]
   public void InstallsWithTheScriptThenOpensTheApp() {
     string dir = Path.Combine(Host.NewDir(), "LiveCutter");
+    string toml = Path.Combine(dir, "livecutter.toml");
+    Directory.CreateDirectory(dir);
+    File.WriteAllText(toml, "modo_ia = \"ia\"\n[directos]\ncanal = \"yo\"\n");
     using (var form = new SetupForm(dir, "Mi LiveCutter", true, true)) {
       form.Show();
       Host.Until(() => Host.Field<bool>(form, "finished"), 180, "fin de la instalación");
@@ -37,7 +40,7 @@ public class InstallerTests {
       Assert.EndsWith("##END\r\n", File.ReadAllText(Path.Combine(dir, "instalacion.log")));
       Assert.True(File.Exists(Path.Combine(dir, ".venv", "Scripts", "pythonw.exe")));
       Assert.True(File.Exists(Path.Combine(dir, "desinstalar.exe")));
-      Assert.Equal("modo_ia = \"reglas\"", File.ReadAllText(Path.Combine(dir, "livecutter.toml")).Trim());
+      Assert.Equal("modo_ia = \"reglas\"\n[directos]\ncanal = \"yo\"\n", File.ReadAllText(toml));
 
       Host.Field<Button>(form, "detailsBtn").PerformClick();
       Assert.Contains("Successfully installed livecutter", Host.Field<TextBox>(form, "log").Text);
@@ -140,13 +143,23 @@ public class InstallerTests {
   public void CommandLineInstallsUnattendedWithASafeName() {
     string dir = Path.Combine(Host.NewDir(), "Prog");
     string log = Path.Combine(dir, "instalacion.log");
+    string models = Host.NewDir();
+    // Con 8 GB de tarjeta el modo por defecto es «ia», que descarga el modelo con Ollama.
+    Environment.SetEnvironmentVariable("NVIDIA_VRAM_MB", "8192");
+    Environment.SetEnvironmentVariable("OLLAMA_MODELS", models);
     using (var p = Host.Mono(Path.Combine(Host.Bin, "LiveCutter-Setup.exe"), "/auto \"/dir=" + dir + "\" /nombre=Mi/Live /noshortcuts")) {
       try {
         Host.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("##END"), 180, "fin de la instalación");
-      } finally { p.Kill(); }
+      } finally {
+        p.Kill();
+        Environment.SetEnvironmentVariable("NVIDIA_VRAM_MB", null);
+      }
     }
     Assert.Equal("MiLive", File.ReadAllText(Path.Combine(dir, "instalador", "nombre.txt")));
     Assert.DoesNotContain("Accesos directos", File.ReadAllText(log));
+    Assert.Contains("##OK|7|Modelo", File.ReadAllText(log));
+    Assert.Single(Directory.GetFiles(models));
+    Assert.Equal("modo_ia = \"ia\"", File.ReadAllText(Path.Combine(dir, "livecutter.toml")).Trim());
   }
 
   [Fact]
