@@ -1,7 +1,8 @@
-# Instala LiveCutter en AppDir. Lo lanza LiveCutter-Setup.exe, que pinta cada paso a partir de
+﻿# Instala LiveCutter en AppDir. Lo lanza LiveCutter-Setup.exe, que pinta cada paso a partir de
 # las líneas ##PLAN|a;b, ##STEP|n, ##OK|n|msg, ##WARN|n|msg, ##FAIL|n|msg y ##END.
 # Lo que ya está instalado se reutiliza, así que un reintento no repite nada.
-# Funciona con Windows PowerShell 5.1 y con PowerShell 7.
+# Funciona con Windows PowerShell 5.1 y con PowerShell 7 (el BOM de UTF-8 hace que 5.1 lea bien
+# las tildes).
 param(
   [Parameter(Mandatory = $true)][string]$AppDir,
   [switch]$Shortcuts,
@@ -68,7 +69,6 @@ function Step([string]$step, [string]$onError, [scriptblock]$body) {
   Say "##$kind|$n|$msg"
 }
 
-New-Item -ItemType Directory -Force -Path (Join-Path $AppDir 'instalador') | Out-Null
 # El desinstalador saca de aquí el nombre de los accesos directos y de la clave del registro.
 [IO.File]::WriteAllText((Join-Path $AppDir 'instalador\nombre.txt'), $Name)
 Say ('##PLAN|' + ($plan -join ';'))
