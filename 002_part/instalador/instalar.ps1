@@ -33,17 +33,19 @@ function Run {
 
 # Vuelve a leer el PATH de la máquina y del usuario: así lo recién instalado se encuentra sin
 # reiniciar, como hace el lanzador.
-function Have([string]$cmd) {
+function Update-Path {
   $sep = [IO.Path]::PathSeparator
   $env:PATH = [Environment]::GetEnvironmentVariable('Path', 'Machine') + $sep +
     [Environment]::GetEnvironmentVariable('Path', 'User') + $sep +
     "$env:LOCALAPPDATA\Microsoft\WinGet\Links" + $sep + $basePath
-  [bool](Get-Command $cmd -ErrorAction SilentlyContinue)
 }
+
+function Have([string]$cmd) { [bool](Get-Command $cmd -ErrorAction SilentlyContinue) }
 
 function Install-Winget([string]$id) {
   if (-not (Have winget)) { return }
   Run winget install --id $id -e --silent --accept-package-agreements --accept-source-agreements
+  Update-Path
 }
 
 # Reutiliza lo que ya está o lo instala con winget; si no se puede, solo avisa.
@@ -72,6 +74,7 @@ function Step([string]$step, [string]$onError, [scriptblock]$body) {
 # El desinstalador saca de aquí el nombre de los accesos directos y de la clave del registro.
 [IO.File]::WriteAllText((Join-Path $AppDir 'instalador\nombre.txt'), $Name)
 Say ('##PLAN|' + ($plan -join ';'))
+Update-Path
 
 Step 'Python' 'FAIL' {
   if (-not (Have py)) { Install-Winget 'Python.Python.3.12' }
