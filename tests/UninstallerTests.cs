@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 // El desinstalador corre en su propio proceso: borra su propio exe.
@@ -29,9 +30,14 @@ public class UninstallerTests {
       Host.Key(Title, "Return");
       // «No» es el botón por defecto; Tab pasa a «Sí».
       Host.Key(Title, deleteData ? "Tab Return" : "Return");
+      // Mientras el último mensaje sigue abierto el exe está en uso: aún no se borra.
+      Host.Xdotool("search --sync --name \"" + Title + "\"");
+      Thread.Sleep(3000);
+      bool kept = File.Exists(exe);
       Host.Key(Title, "Return");
       Assert.True(p.WaitForExit(10000));
       Assert.Equal(0, p.ExitCode);
+      Assert.True(kept);
     }
     Host.Until(() => !File.Exists(exe), 10, "borrar desinstalar.exe");
     if (deleteData) {

@@ -36,6 +36,9 @@ static class Uninstaller {
 		};
 		foreach (string a in accesos) { try { File.Delete(a); } catch { } }
 		try { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + nombre, false); } catch { }
+		MessageBox.Show("LiveCutter se ha desinstalado." + (conDatos ? "" : "\n\nTus clips y datos siguen en " + dir + ".") +
+			"\n\nPython, ffmpeg, Deno y Ollama (con su modelo de IA) se quedan porque otros programas pueden usarlos. Si no los quieres, quítalos desde Configuración > Aplicaciones.",
+			"Desinstalar LiveCutter", MessageBoxButtons.OK, MessageBoxIcon.Information);
 		// este exe sigue en ejecución; lo borra un cmd aparte y se lleva la carpeta si queda vacía
 		string yo = Application.ExecutablePath;
 		try {
@@ -46,9 +49,6 @@ static class Uninstaller {
 				CreateNoWindow = true, UseShellExecute = false, WorkingDirectory = Path.GetTempPath() };
 			Process.Start(si);
 		} catch { }
-		MessageBox.Show("LiveCutter se ha desinstalado." + (conDatos ? "" : "\n\nTus clips y datos siguen en " + dir + ".") +
-			"\n\nPython, ffmpeg, Deno y Ollama (con su modelo de IA) se quedan porque otros programas pueden usarlos. Si no los quieres, quítalos desde Configuración > Aplicaciones.",
-			"Desinstalar LiveCutter", MessageBoxButtons.OK, MessageBoxIcon.Information);
 		return 0;
 	}
 	static void DeleteDir(string d) {
