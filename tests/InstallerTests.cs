@@ -86,14 +86,17 @@ public class InstallerTests {
   [Fact]
   public void RetryRerunsTheScriptWithoutExtracting() {
     string dir = Host.NewDir();
-    Script(dir, "'##PLAN|Uno'; '##STEP|1'; \"##OK|1|otra vez $Ia\"; '##END'");
-    using (var form = new SetupForm(dir, "LiveCutter", false, false)) {
+    Script(dir, "'##PLAN|Uno'; '##STEP|1'; \"##OK|1|otra vez $Ia en $AppDir\"; '##END'");
+    // Una carpeta que acaba en barra invertida, como la raíz «D:\», llega entera al script. Aquí
+    // la barra es parte del nombre de la carpeta de trabajo, que mkdir crea tal cual.
+    Host.Run("mkdir", "'" + dir + "\\'", dir);
+    using (var form = new SetupForm(dir + "\\", "LiveCutter", false, false)) {
       form.Show();
       Host.Set(form, "finished", true);
       Host.Set(form, "fails", 1);
       Host.Field<Button>(form, "mainBtn").PerformClick();
       Host.Until(() => Host.Field<bool>(form, "finished"), 60, "fin del reintento");
-      Assert.Equal("✔ Uno: otra vez reglas", Rows(form));
+      Assert.Equal("✔ Uno: otra vez reglas en " + dir + "\\", Rows(form));
       Assert.Equal("¡LiveCutter está listo!", Title(form));
       Assert.False(File.Exists(Path.Combine(dir, "LiveCutter.exe")));
     }

@@ -408,7 +408,9 @@ class SetupForm : Form {
     title.Text = "Instalando LiveCutter…";
     // -ExecutionPolicy Bypass lets the unsigned script run without changing the machine policy.
     string script = Path.Combine(dir, "instalador\\instalar.ps1");
-    string args = "-NoProfile -ExecutionPolicy Bypass -File \"" + script + "\" -AppDir \"" + dir + "\"";
+    // Trailing backslashes (a drive root such as D:\) are doubled, so the last one does not escape
+    // the closing quote.
+    string args = "-NoProfile -ExecutionPolicy Bypass -File \"" + script + "\" -AppDir \"" + Regex.Replace(dir, @"\\+$", "$0$0") + "\"";
     if (shortcuts)
       args += " -Shortcuts" + (desktopBox.Checked ? " -Desktop" : "");
     args += " -Name \"" + appName + "\"";
