@@ -343,7 +343,13 @@ class SetupForm : Form {
     // While the script runs, the same button cancels.
     if (ps != null) { CancelInstall(); return; }
     // The folder comes from the text box at click time, replacing the default or /dir value.
-    dir = Path.GetFullPath(dirBox.Text.Trim());
+    try {
+      dir = Path.GetFullPath(dirBox.Text.Trim());
+    } catch (Exception ex) {
+      MessageBox.Show(this, "La carpeta de instalación no es válida:\n\n" + ex.Message,
+        "LiveCutter", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+      return;
+    }
     if (Program.IsRunningFrom(dir)) {
       MessageBox.Show(this,
         "LiveCutter está abierto. Ciérralo (también los directos que esté vigilando) y vuelve a pulsar Instalar.",
