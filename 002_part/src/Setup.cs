@@ -567,6 +567,9 @@ class SetupForm : Form {
   void KillTree() {
     if (ps == null) return;
     try {
+      // The script's output is no longer read, so no line is posted to a form that may already be
+      // closed.
+      ps.CancelOutputRead(); ps.CancelErrorRead();
       // /T also kills the child processes the script started, not just powershell.exe. The wait is
       // capped at 5 seconds.
       ProcessStartInfo psi = new ProcessStartInfo("taskkill", "/T /F /PID " + ps.Id);
